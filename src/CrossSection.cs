@@ -266,6 +266,11 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
         && pt.Y > lowerLeftCorner_.Y - margin && pt.Y < upperRightCorner_.Y + margin;
     }
 
+    public static ViewTableRecord GetCurrentCrossSectionView(clsTransaction tr)
+    {
+      return tr.Document.Editor.GetCurrentView();
+    }
+
     public Vector2d GetOffsetFromViewCenter(clsTransaction tr)
     {
       var vr = GetCurrentCrossSectionView(tr);   
