@@ -241,11 +241,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public double Width { get; set; } = 150;
 
-    public Vector3d ViewDirection { get; set; } = new Vector3d(0, 0, 1);
+    public Vector3d ViewDirection { get; } = new Vector3d(0, 0, 1);
 
-    public Point3d Target { get; set; }
+    public Point3d Target { get; }
 
-    public double ViewTwist { get; set; }
+    public double ViewTwist { get; }
 
     internal ViewTableRecord Copy() { return (ViewTableRecord)MemberwiseClone(); }
   }
