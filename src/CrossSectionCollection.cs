@@ -50,12 +50,16 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
     {
       CrossSection cs = null;
       // Because of <=, when two sections are equally close to the station the later one in key
-      // order wins.
+      // order wins. Previous and Next take only the sections before or after the station, so they
+      // give null at either end.
       var distance = 9999999.0;
       foreach (var kv in crossSections_)
       {
         if (!station.HasValue)
           return kv.Value;
+        if ((queryMode == QueryMode.Previous && kv.Value.Station >= station.Value)
+          || (queryMode == QueryMode.Next && kv.Value.Station <= station.Value))
+          continue;
         var offset = Math.Abs(station.Value - kv.Value.Station);
         if (cs == null || offset <= distance)
         {

@@ -124,8 +124,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
         }
 
         /// <summary>
-        /// This instance has no Document. WriteMessage does nothing, and the layer methods, which
-        /// reach the layer table through _document, cannot be used.
+        /// This instance has no Document, so WriteMessage does nothing.
         /// </summary>
         public clsTransaction(AcDb.Database oDb)
         {
@@ -352,6 +351,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
 
         public void Dispose()
         {
+            GC.SuppressFinalize(this);
             // The counter is lowered on every call, so calling Dispose twice makes the count too
             // low.
             _instanceCnt--;
@@ -581,14 +581,14 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
         }
 
         /// <summary>
-        /// This overload compares names case-sensitively, unlike the single-argument version.
-        /// "Layer1" will not match an existing "LAYER1", and Add then fails on the duplicate name.
+        /// Names are compared ignoring case, as in the single-argument version, so "Layer1" finds
+        /// an existing "LAYER1".
         /// </summary>
         public AcDb.LayerTableRecord getLayerByName(string sLayerName, AcColors.Color color, Boolean bCreatIfDoesNotExits)
         {
             foreach (AcDb.LayerTableRecord r in this.layerTableRecords())
             {
-                if (r.Name == sLayerName)
+                if (r.Name.ToUpper() == sLayerName.ToUpper())
                 {
                     return r;
                 }
@@ -597,7 +597,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
             {
 
                 // The layer table is opened for write only when a layer has to be created.
-                AcDb.LayerTable lTable = (AcDb.LayerTable)this._tra.GetObject(this._document.Database.LayerTableId, AcDb.OpenMode.ForWrite);
+                AcDb.LayerTable lTable = (AcDb.LayerTable)this._tra.GetObject(this._db.LayerTableId, AcDb.OpenMode.ForWrite);
                 AcDb.LayerTableRecord ltr = new AcDb.LayerTableRecord();
                 ltr.Name = sLayerName;
                 ltr.Color = color;
@@ -616,7 +616,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
         {
             foreach (AcDb.LayerTableRecord r in this.layerTableRecords())
             {
-                if (r.Name == sLayerName)
+                if (r.Name.ToUpper() == sLayerName.ToUpper())
                 {
                     try
                     {
@@ -657,7 +657,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
         // returns an iterator containing a list of all layers in the curent database in the specified mode
         public IEnumerable<AcDb.LayerTableRecord> layerTableRecords(AcDb.OpenMode openMode)
         {
-            AcDb.LayerTable lTable = (AcDb.LayerTable)this._tra.GetObject(this._document.Database.LayerTableId, openMode);
+            AcDb.LayerTable lTable = (AcDb.LayerTable)this._tra.GetObject(this._db.LayerTableId, openMode);
             if (lTable != null)
             {
                 foreach (AcDb.ObjectId id in lTable)
@@ -680,7 +680,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
          // returns an iterator of the names of all layers in the specified openmode
         public IEnumerable<string> layerNames(AcDb.OpenMode openMode)
         {
-            AcDb.LayerTable lTable = (AcDb.LayerTable)this._tra.GetObject(this._document.Database.LayerTableId, openMode);
+            AcDb.LayerTable lTable = (AcDb.LayerTable)this._tra.GetObject(this._db.LayerTableId, openMode);
             if (lTable != null)
             {
                 foreach (AcDb.ObjectId id in lTable)
@@ -703,7 +703,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
          // returns a sorted list of the names of all layers in the specified openmode
         public List<string> layerNamesSorted(AcDb.OpenMode openMode)
         {
-            AcDb.LayerTable lTable = (AcDb.LayerTable)this._tra.GetObject(this._document.Database.LayerTableId, openMode);
+            AcDb.LayerTable lTable = (AcDb.LayerTable)this._tra.GetObject(this._db.LayerTableId, openMode);
             List<string> lList = new List<string>();
 
             if (lTable != null)

@@ -108,6 +108,16 @@ public class CommandTests : IDisposable
   }
 
   [Fact]
+  public void CreatePoints_OnALayerNamedInOtherCase_AddsToThatLayer()
+  {
+    File.WriteAllText(Drawing, File.ReadAllText(Drawing).Replace("KALLIO", "Kallio"));
+
+    Run("VNNP_GARNOTRO_SI_CREATE_POINTS", "KALLIO", "-5,20", "");
+
+    Assert.Equal(5, Points("KALLIO").Count);
+  }
+
+  [Fact]
   public void Refresh_CutsTheSectionPlane_AndReplacesOnlyThatSectionsProfile()
   {
     Run("VNNP_GARNOTRO_SI_CREATE_POINTS", "KALLIO", "Virk", "S", "Virk", "Virk", "");

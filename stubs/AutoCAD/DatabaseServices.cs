@@ -216,7 +216,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public ObjectId this[string name] { get { return this.First(id => Named(id, name)); } }
 
-    public ObjectId Add(SymbolTableRecord record) { return Append(record); }
+    public ObjectId Add(SymbolTableRecord record)
+    {
+      if (Has(record.Name))
+        throw new ArgumentException("eDuplicateRecordName");
+      return Append(record);
+    }
 
     private static bool Named(ObjectId id, string name)
     {
