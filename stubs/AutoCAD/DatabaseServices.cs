@@ -10,7 +10,7 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-  public enum OpenMode { ForRead, ForWrite, ForNotify }
+  public enum OpenMode { ForRead, ForWrite }
 
   public enum DwgVersion { Current }
 
