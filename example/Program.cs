@@ -7,7 +7,7 @@ using System.Linq;
 using System.Reflection;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
-using AcadNp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace GARNOTRO.Soundings.SurfaceInterpretation.Example
 {
@@ -20,7 +20,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation.Example
         Console.Error.WriteLine("Usage: mono Example.exe <drawing>");
         return 2;
       }
-      var doc = AcadNp.DocumentManager.Open(args[0]);
+      var doc = AcadApp.DocumentManager.Open(args[0]);
       var plugin = new Commands();
       plugin.Initialize();
       while (true)

@@ -1,7 +1,7 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
-using AcadNp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace GARNOTRO.Soundings.SurfaceInterpretation
 {
@@ -15,7 +15,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
     public void Initialize()
     {
       Instance = this;
-      documentCollection_ = AcadNp.DocumentManager;
+      documentCollection_ = AcadApp.DocumentManager;
     }
 
     public void Terminate()
@@ -44,7 +44,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
     [CommandMethod("VNNP_GARNOTRO_SI_CREATE_POINTS")]
     public void CreatePoints()
     {
-      var doc = AcadNp.DocumentManager.MdiActiveDocument;
+      var doc = AcadApp.DocumentManager.MdiActiveDocument;
       if (doc == null)
         return;
       var editor = doc.Editor;
@@ -151,7 +151,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
     [CommandMethod("VNNP_GARNOTRO_SI_ERASE_POINTS")]
     public void ErasePoints()
     {
-      var doc = AcadNp.DocumentManager.MdiActiveDocument;
+      var doc = AcadApp.DocumentManager.MdiActiveDocument;
       if (doc == null)
         return; 
       var editor = doc.Editor;
@@ -189,7 +189,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
     [CommandMethod("VNNP_GARNOTRO_SI_SAVE_LAYER_TO_QUADRI")]
     public void SaveLayer()
     {
-      var doc = AcadNp.DocumentManager.MdiActiveDocument;
+      var doc = AcadApp.DocumentManager.MdiActiveDocument;
       if (doc == null)
         return;
       var editor = doc.Editor; 
@@ -215,7 +215,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
     [CommandMethod("VNNP_GARNOTRO_SI_READ_LAYER_FROM_QUADRI")]
     public void ReadLayer()
     {
-      var doc = AcadNp.DocumentManager.MdiActiveDocument;
+      var doc = AcadApp.DocumentManager.MdiActiveDocument;
       if (doc == null)
         return;
       var surface = Surface.Select(previousSurfaceName_);
@@ -234,7 +234,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
     [CommandMethod("VNNP_GARNOTRO_SI_TRIANGULATE_LAYER")]
     public void TriangulateLayer()
     {
-      var doc = AcadNp.DocumentManager.MdiActiveDocument; 
+      var doc = AcadApp.DocumentManager.MdiActiveDocument; 
       if (doc == null)
         return; 
       var editor = doc.Editor;
@@ -258,7 +258,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
     [CommandMethod("VNNP_GARNOTRO_SI_WRITE_LAYER_AS_DWG")]
     public void WriteSurfaceToDwg()
     {
-      var doc = AcadNp.DocumentManager.MdiActiveDocument;
+      var doc = AcadApp.DocumentManager.MdiActiveDocument;
       if (doc == null)
         return;
       var surface = Surface.Select(previousSurfaceName_);
@@ -275,7 +275,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
     [CommandMethod("VNNP_GARNOTRO_SI_REFRESH_LAYER")]
     public void RefreshLayer()
     {
-      var doc = AcadNp.DocumentManager.MdiActiveDocument;
+      var doc = AcadApp.DocumentManager.MdiActiveDocument;
       if (doc == null)
         return;
       var editor = doc.Editor;

@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using AcadNp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace GARNOTRO.Soundings.SurfaceInterpretation
 {
@@ -300,7 +300,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
 
     public void ZoomTo(clsTransaction tr, Vector2d offsetFromViewCenter, bool onlyPan = true, double margin = 0)
     {
-      var doc = AcadNp.DocumentManager.MdiActiveDocument;
+      var doc = AcadApp.DocumentManager.MdiActiveDocument;
       if (doc == null)
         return;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
-using AcadNp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace GARNOTRO.Soundings.SurfaceInterpretation
 {
@@ -18,7 +18,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
     public bool Collect(Autodesk.AutoCAD.ApplicationServices.Document doc, clsTransaction tr)
     {
       if (doc == null)
-        doc = AcadNp.DocumentManager.MdiActiveDocument;
+        doc = AcadApp.DocumentManager.MdiActiveDocument;
       if (doc == null)
         return false;
       var editor = doc.Editor;

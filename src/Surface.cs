@@ -9,7 +9,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using NetTopologySuite.Geometries;
 using NetTopologySuite.Triangulate;
-using AcadNp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace GARNOTRO.Soundings.SurfaceInterpretation
 {
@@ -47,7 +47,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
       if (surfaceNames_.Contains(preselectedName))
         opts.Keywords.Default = preselectedName;
       opts.AllowNone = true;
-      var res = AcadNp.DocumentManager.MdiActiveDocument.Editor.GetKeywords(opts);
+      var res = AcadApp.DocumentManager.MdiActiveDocument.Editor.GetKeywords(opts);
       if (res.Status != PromptStatus.OK)
         return null;
       return new Surface(res.StringResult);

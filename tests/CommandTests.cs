@@ -8,7 +8,7 @@ using Autodesk.AutoCAD.Geometry;
 using GARNOTRO.Soundings.SurfaceInterpretation;
 using GARNOTRO.Soundings.SurfaceInterpretation.Example;
 using Xunit;
-using AcadNp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 /// <summary>
 /// Each test runs the example host on a copy of the sample drawing with typed lines, as a user
@@ -53,7 +53,7 @@ public class CommandTests : IDisposable
 
   private static List<T> Entities<T>(string layer) where T : Entity
   {
-    var doc = AcadNp.DocumentManager.MdiActiveDocument;
+    var doc = AcadApp.DocumentManager.MdiActiveDocument;
     var res = doc.Editor.SelectAll(new SelectionFilter(new[] { new TypedValue(8, layer) }));
     if (res.Status != PromptStatus.OK)
       return new List<T>();
