@@ -113,10 +113,10 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
                 var ptOpts = new PromptDoubleOptions("\nEtäisyys edessä/takana m (negatiivinen jos takana) : ");
                 ptOpts.DefaultValue = 0;
                 ptOpts.AllowNone = true;
-                var ledgeres = editor.GetDouble(ptOpts);
-                if (ledgeres.Status == PromptStatus.OK)
+                var offsetRes = editor.GetDouble(ptOpts);
+                if (offsetRes.Status == PromptStatus.OK)
                 {
-                  surface.AddCrossSectionPoint(tr, res.Value, ledgeres.Value, cs);
+                  surface.AddCrossSectionPoint(tr, res.Value, offsetRes.Value, cs);
                   continue;
                 }
               }

@@ -77,7 +77,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
       if (circ == null)
         return false; 
 
-      var itemCount = 0; 
+      var listDepth = 0;
       string name = null;
       var itemsFound = 0;
       double arValue = 0;
@@ -87,11 +87,11 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
         if (xd.TypeCode == (short)XDValueType.ListBracket)
         {
           if (xd.Value.ToString() == "{")
-            itemCount++;
+            listDepth++;
           else
-            itemCount--;
+            listDepth--;
         }
-        else if (itemCount >= 2)
+        else if (listDepth >= 2)
         {
           // At depth 2 or more the entries alternate between a string name and its value. name
           // being null means the next entry is expected to be a name.
@@ -202,9 +202,9 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
       var pt = new Point2d(mapPt.Value.X, mapPt.Value.Y);
       var mapPtRel = pt - mapOriginPt_;
       var csPtRel = mapPtRel.RotateBy(-direction_);
-      var y = -csPtRel.Y;
+      var x = -csPtRel.Y;
       offset = csPtRel.X;
-      return new Point2d(y, mapPt.Value.Z);
+      return new Point2d(x, mapPt.Value.Z);
     }
 
     public Point3d? GetMapPoint(double offset, Point3d pt)
@@ -233,23 +233,23 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
         return null;
       var items = rb.AsArray();
 
-      var xnext = false;
+      var valueNext = false;
       string name = null;
       double? y = null; double? x = null;
       foreach (var typedValue in items.Skip(1))
       {
-        if(xnext)
+        if(valueNext)
         {
           if (name == "X")
             x = (double)typedValue.Value;
           else if (name == "Y")
             y = (double)typedValue.Value;
-          xnext = false;
+          valueNext = false;
         }
         else
         {
           name = typedValue.Value.ToString();
-          xnext = true;          
+          valueNext = true;          
         }
         if (y.HasValue && x.HasValue)
           return new Point3d(y.Value, x.Value, pt.Y - origin_.Y);
@@ -284,14 +284,14 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
       // Only one section line is kept on the map, because the temporary layer is cleared before
       // the new line is drawn.
       Surface.EraseLayer(tr, layerName);
-      var diaLineLayer = tr.getLayerByName(layerName, Color.FromColorIndex(ColorMethod.ByAci, 2), true);
-      diaLineLayer.UpgradeOpen();
-      diaLineLayer.Description = "Poikkileikkausviiva kartalla";
+      var csLineLayer = tr.getLayerByName(layerName, Color.FromColorIndex(ColorMethod.ByAci, 2), true);
+      csLineLayer.UpgradeOpen();
+      csLineLayer.Description = "Poikkileikkausviiva kartalla";
 
       var line = new Polyline(2);
       line.AddVertexAt(0, StartPt, 0, 0, 0);
       line.AddVertexAt(0, EndPt, 0, 0, 0);
-      line.SetLayerId(diaLineLayer.Id, true);
+      line.SetLayerId(csLineLayer.Id, true);
       if (ObjectId.Null == tr.AddToModelSpace(line))
         return false;
       tr.FlushGraphics();

@@ -584,7 +584,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
         /// Names are compared ignoring case, as in the single-argument version, so "Layer1" finds
         /// an existing "LAYER1".
         /// </summary>
-        public AcDb.LayerTableRecord getLayerByName(string sLayerName, AcColors.Color color, Boolean bCreatIfDoesNotExits)
+        public AcDb.LayerTableRecord getLayerByName(string sLayerName, AcColors.Color color, Boolean bCreateIfDoesNotExist)
         {
             foreach (AcDb.LayerTableRecord r in this.layerTableRecords())
             {
@@ -593,7 +593,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
                     return r;
                 }
             }
-            if (bCreatIfDoesNotExits == true)
+            if (bCreateIfDoesNotExist == true)
             {
 
                 // The layer table is opened for write only when a layer has to be created.
