@@ -278,8 +278,6 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
       var doc = AcadApp.DocumentManager.MdiActiveDocument;
       if (doc == null)
         return;
-      var editor = doc.Editor;
-
       using (var tr = new clsTransaction(doc))
       {
         tr.Commit();

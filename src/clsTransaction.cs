@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace GARNOTRO.Soundings.SurfaceInterpretation
 {
     using System;
@@ -202,9 +200,7 @@ namespace GARNOTRO.Soundings.SurfaceInterpretation
             {
                 // A string that is not valid hex, or is too large for a long, gives ObjectId.Null
                 // instead of an exception.
-                var l = Convert.ToInt64(handle, 16);
-
-                hn = new AcDb.Handle(l);
+                hn = new AcDb.Handle(Convert.ToInt64(handle, 16));
 
 
             }
